@@ -26,7 +26,7 @@ public static class Backup {
 
     // имя папки для папки-источника: "C:\Users" -> "Users", корень диска -> "Диск D"
     public static string RootName(string p) {
-        string n = Path.GetFileName((p ?? "").TrimEnd('\\'));
+        string n = Path.GetFileName((p ?? "").TrimEnd(Path.DirectorySeparatorChar));
         return !string.IsNullOrEmpty(n) ? n : "Диск " + (p ?? "?").Substring(0, 1).ToUpperInvariant();
     }
 
@@ -35,7 +35,7 @@ public static class Backup {
         foreach (string s in t.Src) {
             string name = Safe(RootName(s)), key = name; int n = 2;
             while (d.ContainsKey(key)) key = name + " (" + (n++) + ")";
-            d[key] = Path.GetFullPath(s); if (d[key].Length > 3) d[key] = d[key].TrimEnd('\\');
+            d[key] = Path.GetFullPath(s); if (d[key].Length > 3) d[key] = d[key].TrimEnd(Path.DirectorySeparatorChar);
         }
         return d;
     }
@@ -70,7 +70,7 @@ public static class Backup {
     }
 
     private static string Rel(string root, string full) {
-        return full.Substring(root.Length).TrimStart('\\');
+        return full.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar);
     }
 
     // ---------- проверка задания ----------
@@ -81,10 +81,10 @@ public static class Backup {
         foreach (string s in t.Src) if (!Directory.Exists(s)) return "Папка не найдена: " + s;
         if (string.IsNullOrWhiteSpace(t.Dest)) return "Выберите, куда сохранять копии.";
         string dest;
-        try { dest = Path.GetFullPath(t.Dest).TrimEnd('\\') + "\\"; }
+        try { dest = Path.GetFullPath(t.Dest).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
         catch { return "Неверный путь назначения."; }
         foreach (string s in t.Src) {
-            string src = Path.GetFullPath(s).TrimEnd('\\') + "\\";
+            string src = Path.GetFullPath(s).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (dest.StartsWith(src, StringComparison.OrdinalIgnoreCase)) return "Нельзя сохранять копию внутрь копируемой папки:\n" + s;
             if (src.StartsWith(dest, StringComparison.OrdinalIgnoreCase)) return "Копируемая папка не должна лежать внутри папки назначения:\n" + s;
         }
@@ -119,7 +119,7 @@ public static class Backup {
         string stamp = Safe(t.Name) + " " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + (fullPart ? " полная" : " изменения") + ".zip";
         string zip = Path.Combine(t.Folder, stamp);
         string tmp = zip + ".part";
-        string dataPrefix = Path.GetFullPath(t.Folder).TrimEnd('\\') + "\\";
+        string dataPrefix = Path.GetFullPath(t.Folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         var rows = new Dictionary<string, string>(StringComparer.Ordinal); // какие файлы вошли
         var deleted = new List<string>();
@@ -132,7 +132,7 @@ public static class Backup {
                         if (p.Cancel) throw new OperationCanceledException();
                         if (ex != null && ex.IsMatch(f.Name)) continue;
                         if (f.FullName.StartsWith(dataPrefix, StringComparison.OrdinalIgnoreCase)) continue; // папка данных задания
-                        string entry = r.Key + "/" + Rel(r.Value, f.FullName).Replace('\\', '/');
+                        string entry = r.Key + "/" + Rel(r.Value, f.FullName).Replace(Path.DirectorySeparatorChar, '/');
                         string sig = f.Length + "|" + f.LastWriteTimeUtc.Ticks;
                         string old = null;
                         if (!fullPart && state.TryGetValue(entry, out old) && old == sig) { rows[entry] = sig; continue; } // без изменений
@@ -182,7 +182,7 @@ public static class Backup {
         Regex ex = Pattern(t.Exclude);
         int done = 0, removed = 0, locked = 0; long bytes = 0;
         foreach (var r in Roots(t)) {
-            string basePath = new DirectoryInfo(Path.Combine(t.Dest, r.Key)).FullName.TrimEnd('\\');
+            string basePath = new DirectoryInfo(Path.Combine(t.Dest, r.Key)).FullName.TrimEnd(Path.DirectorySeparatorChar);
             var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (FileInfo f in Files(r.Value, p)) {
                 if (p.Cancel) throw new OperationCanceledException();
@@ -309,11 +309,11 @@ public static class Backup {
                 ZipArchiveEntry e = z.GetEntry(kv.Key);
                 int sp = kv.Key.IndexOf('/');
                 if (e == null || sp <= 0) { miss++; continue; }
-                string rootName = kv.Key.Substring(0, sp), rel = kv.Key.Substring(sp + 1).Replace('/', '\\');
+                string rootName = kv.Key.Substring(0, sp), rel = kv.Key.Substring(sp + 1).Replace('/', Path.DirectorySeparatorChar);
                 string baseDir = target != null ? Path.Combine(target, rootName) : (roots.ContainsKey(rootName) ? roots[rootName] : null);
                 if (baseDir == null) { miss++; continue; }
                 string dst = Path.GetFullPath(Path.Combine(baseDir, rel));
-                string baseFull = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+                string baseFull = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!dst.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase)) { miss++; continue; } // не пускаем ../ из имени
                 p.Current = dst;
                 try {

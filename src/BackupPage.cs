@@ -164,7 +164,7 @@ public class BackupPage : Page {
     }
 
     void SysImage() {
-        string sys = Path.GetPathRoot(Sys.Win).Substring(0, 2);
+        string sys = Path.GetPathRoot(Sys.Win).TrimEnd(Path.DirectorySeparatorChar);
         var drives = DriveInfo.GetDrives()
             .Where(d => { try { return d.IsReady && (d.DriveType == DriveType.Fixed || d.DriveType == DriveType.Removable) && !d.Name.StartsWith(sys, StringComparison.OrdinalIgnoreCase); } catch { return false; } })
             .OrderByDescending(d => d.AvailableFreeSpace).ToList();

@@ -39,7 +39,7 @@ static class Inputs
         Th.Str(g, s, Th.B(11.5f), Th.Cyan, new RectangleF(x, y, 400, 16), TextFormatFlags.Left);
     }
 }
-class Canvas : Control
+public class Canvas : Control
 {
     Bitmap bg;
     W hover, pressed;
@@ -210,7 +210,7 @@ class Canvas : Control
     }
 }
 
-class Page : Canvas
+public class Page : Canvas
 {
     public string Title, Sub;
     protected readonly MainForm F;

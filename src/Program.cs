@@ -86,8 +86,8 @@ public static class Program
             {
                 f++;
                 Finding x = Engine.ScanFile(p);
-                if (x.Level >= Danger.Suspicious) a.AppendLine(x.LevelText.ToUpper() + "\t" + p + "\t" + string.Join("; ", x.Reasons));
-                if (x.Level >= Danger.Dangerous) b++;
+                if (x.Level >= Level.Suspicious) a.AppendLine(x.LevelText.ToUpper() + "\t" + p + "\t" + string.Join("; ", x.Reasons));
+                if (x.Level >= Level.Malicious) b++;
             }
             a.AppendLine("Итого: файлов " + f + ", угроз и подозрительных " + b + ", записей в базе " + Engine.SignatureCount);
             Output(a, outFile);
@@ -100,7 +100,7 @@ public static class Program
             int f = 0, b = 0; var sw = Stopwatch.StartNew();
             foreach (string root in Engine.QuickRoots())
                 foreach (string p in Engine.Walk(root, () => false, 4))
-                    if (Engine.IsRisky(p)) { f++; Finding x = Engine.ScanFile(p); if (x.Level >= Danger.Dangerous) { b++; r.AppendLine(x.LevelText + "\t" + p + "\t" + string.Join("; ", x.Reasons)); } }
+                    if (Engine.IsRisky(p)) { f++; Finding x = Engine.ScanFile(p); if (x.Level >= Level.Malicious) { b++; r.AppendLine(x.LevelText + "\t" + p + "\t" + string.Join("; ", x.Reasons)); } }
             r.AppendLine("Быстрая проверка: файлов " + f + ", найдено " + b + ", время " + sw.Elapsed.ToString(@"mm\:ss"));
             Output(r, outFile);
             return b > 0 ? 2 : 0;

@@ -196,7 +196,7 @@ public class Ring : W {
         using (SolidBrush fill = new SolidBrush(Color.FromArgb(205, 10, 12, 30))) g.FillEllipse(fill, core);
         using (Pen cp = new Pen(Th.A(c1, 55), 1.5f)) g.DrawEllipse(cp, core);
         if (State == 3 || ShowText) {
-            Th.Str(g, Big, Th.L(rad * 0.24f), Th.Text, new RectangleF(core.X, cy - rad * 0.24f, core.Width, rad * 0.33f), 1);
+            Th.Str(g, Big, Th.Light(rad * 0.24f), Th.Text, new RectangleF(core.X, cy - rad * 0.24f, core.Width, rad * 0.33f), 1);
             Th.Str(g, Small, Th.F(Math.Max(11, rad * 0.068f)), Th.Sub, new RectangleF(core.X + 8, cy + rad * 0.10f, core.Width - 16, rad * 0.12f), 1);
         } else {
             RectangleF sh = new RectangleF(cx - rad * 0.25f, cy - rad * 0.29f, rad * 0.50f, rad * 0.57f);

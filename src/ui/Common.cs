@@ -36,7 +36,7 @@ public static class Sys {
 
   public static string La { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
   public static string Ra { get { return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } }
-  public static string Win { get { return Environment.GetFolderPath(Environment.SpecialFolder.Windows); } }
+  public static string Win { get { string w = Environment.GetFolderPath(Environment.SpecialFolder.Windows); return w != "" ? w : Environment.GetEnvironmentVariable("windir") ?? ""; } }
   public static string Pd { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); } }
 }
 
