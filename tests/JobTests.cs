@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Режимы командной строки Program.Main — по тесту на каждое задание.</summary>
+public class JobTests : IDisposable
+{
+    public const string Eicar = "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+    readonly string dir = Path.Combine(Path.GetTempPath(), "bs-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+
+    public JobTests() { Directory.CreateDirectory(dir); }
+    public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+
+    string Run(out int code, params string[] args)
+    {
+        string outFile = Path.Combine(dir, "out.txt");
+        code = Program.Main(args.Concat(new[] { "--out", outFile }).ToArray());
+        return File.ReadAllText(outFile, Encoding.UTF8);
+    }
+
+    string Dir(string name) { string d = Path.Combine(dir, name); Directory.CreateDirectory(d); return d; }
+
+    [Fact]
+    public void ScanReportsThreatAndSuspiciousAndExitsTwo()
+    {
+        string src = Dir("scan");
+        File.WriteAllText(Path.Combine(src, "eicar.com"), Eicar);
+        File.WriteAllText(Path.Combine(src, "счёт.pdf.exe"), "MZ просто программа");
+        File.WriteAllText(Path.Combine(src, "notes.txt"), "обычный текст");
+        int code;
+        string r = Run(out code, "--scan", src);
+        Assert.Equal(2, code);
+        Assert.Contains("УГРОЗА\t" + Path.Combine(src, "eicar.com") + "\tВ базе сигнатур", r);
+        Assert.Contains("ПОДОЗРИТЕЛЬНО\t" + Path.Combine(src, "счёт.pdf.exe") + "\tДвойное расширение", r);
+        Assert.DoesNotContain("notes.txt", r);
+        Assert.Contains("Итого: файлов 3, угроз и подозрительных 1, записей в базе ", r);
+
+        File.Delete(Path.Combine(src, "eicar.com"));
+        Run(out code, "--scan", src);
+        Assert.Equal(0, code);
+    }
+
+    [Fact]
+    public void QuickScanLooksIntoDownloads()
+    {
+        string down = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        Directory.CreateDirectory(down);
+        string bad = Path.Combine(down, "bs-quick-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".exe");
+        File.WriteAllText(bad, Eicar);
+        try
+        {
+            int code;
+            string r = Run(out code, "--quickscan");
+            Assert.Equal(2, code);
+            Assert.Contains(bad, r);
+            Assert.Contains("Быстрая проверка: файлов ", r);
+        }
+        finally { File.Delete(bad); }
+    }
+
+    [Fact]
+    public void AuditListsRunValuesAndHostsRedirects()
+    {
+        string name = "BsTest" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        string exe = Path.Combine(Dir("prog"), "tool.exe");
+        File.WriteAllText(exe, Eicar);
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) k.SetValue(name, "\"" + exe + "\" /quiet");
+        string hosts = Path.Combine(Environment.GetEnvironmentVariable("windir"), "System32", "drivers", "etc", "hosts");
+        string keep = File.ReadAllText(hosts);
+        File.AppendAllText(hosts, "\n203.0.113.5 www.sberbank.ru\n0.0.0.0 update.microsoft.com\n");
+        try
+        {
+            int code;
+            string r = Run(out code, "--audit");
+            Assert.StartsWith("Защитник: ", r);
+            Assert.Contains("Угроза\t" + name + "\t\"" + exe + "\" /quiet", r);
+            Assert.Contains("HOSTS\tПЕРЕНАПРАВЛЕНИЕ", r);
+            Assert.Contains("sberbank.ru", r);
+            Assert.Contains("update.microsoft.com", r);
+        }
+        finally
+        {
+            File.WriteAllText(hosts, keep);
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) k.DeleteValue(name, false);
+        }
+    }
+
+    [Fact]
+    public void BackupTestKeepsVersionsRestoresAndMirrors()
+    {
+        string src = Dir("src"), dest = Dir("dest");
+        File.WriteAllText(Path.Combine(src, "a.txt"), "первый");
+        File.WriteAllText(Path.Combine(src, "b.txt"), "второй");
+        int code;
+        string r = Run(out code, "--backup-test", src, dest);
+        Assert.DoesNotContain("ОШИБКА", r);
+        Assert.Contains("1: Полная копия: 2 файл.", r);
+        Assert.Contains("2: Копия изменений: 2 файл.", r);
+        Assert.Contains("удалено в источнике 1", r);
+        Assert.Contains("3: Изменений нет", r);
+        Assert.Contains("версий: 2 (полная, изменения)", r);
+        Assert.Contains("проверка: Архивы целы: 2 шт.", r);
+        Assert.Contains("restore-latest" + Path.DirectorySeparatorChar + "src" + Path.DirectorySeparatorChar + "a.txt = первый изменено", r);
+        Assert.Contains("restore-first" + Path.DirectorySeparatorChar + "src" + Path.DirectorySeparatorChar + "b.txt = второй", r);
+        Assert.DoesNotContain("restore-latest" + Path.DirectorySeparatorChar + "src" + Path.DirectorySeparatorChar + "b.txt", r);
+        Assert.Contains("синхр.: Синхронизировано: 2 файл.", r);
+        Assert.Contains("синхр. снова: Синхронизировано: 0 файл. (0 Б) — всё уже совпадало", r);
+        Assert.True(File.Exists(Path.Combine(dest, "mirror", "src", "new.txt")));
+    }
+}
