@@ -154,11 +154,12 @@ public class MainForm : Form
         var bmp = new Bitmap(ClientSize.Width, ClientSize.Height);
         using (Graphics g = Graphics.FromImage(bmp))
             foreach (Control c in new Control[] { side, pages[cur] })
-                using (var b = new Bitmap(c.Width, c.Height))
-                {
-                    c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
-                    g.DrawImage(b, c.Left, c.Top);
-                }
+                foreach (Control k in new[] { c }.Concat(c.Controls.Cast<Control>().Where(x => x.Visible)))
+                    using (var b = new Bitmap(k.Width, k.Height))
+                    {
+                        k.DrawToBitmap(b, new Rectangle(0, 0, k.Width, k.Height));
+                        g.DrawImage(b, k == c ? c.Left : c.Left + k.Left, k == c ? c.Top : c.Top + k.Top);
+                    }
         return bmp;
     }
 
@@ -513,7 +514,6 @@ public class MainForm : Form
         {
             SetP.DbText = ok != null ? ok + " · всего в базе " + Th.N(Engine.SignatureCount) : "Не удалось обновить: " + err + " · в базе по-прежнему " + Th.N(Engine.SignatureCount);
             SetP.Invalidate();
-            if (err != null) Dialog.Warn(this, "Базы не обновлены", err);
         });
     }
 

@@ -79,9 +79,8 @@ public class JobTests : IDisposable
             string r = Run(out code, "--audit");
             Assert.StartsWith("Защитник: ", r);
             Assert.Contains("Угроза\t" + name + "\t\"" + exe + "\" /quiet", r);
-            Assert.Contains("HOSTS\tПЕРЕНАПРАВЛЕНИЕ", r);
-            Assert.Contains("sberbank.ru", r);
-            Assert.Contains("update.microsoft.com", r);
+            Assert.Contains("HOSTS\tПЕРЕНАПРАВЛЕНИЕ: www.sberbank.ru → 203.0.113.5", r);
+            Assert.Contains("HOSTS\tБЛОКИРОВКА: update.microsoft.com → 0.0.0.0", r);
         }
         finally
         {
@@ -111,5 +110,50 @@ public class JobTests : IDisposable
         Assert.Contains("синхр.: Синхронизировано: 2 файл.", r);
         Assert.Contains("синхр. снова: Синхронизировано: 0 файл. (0 Б) — всё уже совпадало", r);
         Assert.True(File.Exists(Path.Combine(dest, "mirror", "src", "new.txt")));
+    }
+
+    [Fact]
+    public void JunkCountsOldTempFilesProblemDevicesAndPrograms()
+    {
+        string old = Path.Combine(Path.GetTempPath(), "bs-junk-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".tmp");
+        File.WriteAllBytes(old, new byte[3000]);
+        File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
+        try
+        {
+            int code;
+            string r = Run(out code, "--junk");
+            Assert.Matches(@"Временные файлы\t[1-9][0-9 ,]* [КМ]?Б\t[1-9]", r);
+            Assert.Contains("УСТРОЙСТВО\tВеб-камера HD USB\tдрайвер не установлен", r);
+            Assert.Contains("УСТРОЙСТВО\tНеизвестное устройство (ACPI)\tдрайвер не установлен", r);
+            Assert.DoesNotContain("Bluetooth-гарнитура", r);
+            Assert.Contains("Программ: ", r);
+        }
+        finally { File.Delete(old); }
+    }
+
+    [Fact]
+    public void RestorePointIsCreatedThroughWmi()
+    {
+        int code;
+        Assert.Equal("Точка восстановления создана.", Run(out code, "--restore-point"));
+        Assert.Contains("Brain Shield: точка восстановления", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("WMI_DATA"), "SystemRestore.txt")));
+    }
+
+    [Fact]
+    public void InstallDriversReportsWindowsUpdateError()
+    {
+        int code;
+        Assert.StartsWith("Ошибка установки: ", Run(out code, "--install-drivers", "a1,b2"));
+        Assert.Equal(0, code);
+    }
+
+    [Fact]
+    public void ShotsWriteEveryPageAndTheTaskDialog()
+    {
+        string shots = Path.Combine(dir, "shots");
+        Assert.Equal(0, Program.Main(new[] { "--shots", shots, "1" }));
+        string[] names = Enumerable.Range(0, 12).Select(i => i.ToString("00") + ".png").Concat(new[] { "task.png" }).ToArray();
+        Assert.Equal(names, Directory.GetFiles(shots).Select(Path.GetFileName).OrderBy(x => x).ToArray());
+        Assert.All(names, n => Assert.True(new FileInfo(Path.Combine(shots, n)).Length > 10000));
     }
 }
