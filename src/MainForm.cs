@@ -63,7 +63,7 @@ public class MainForm : Form
         LayoutParts();
 
         Icon = LogoIcon();
-        if (inTray)
+        if (inTray && !Headless)
         {
             var menu = new ContextMenuStrip();
             menu.Items.Add("Открыть Brain Shield", null, delegate { ShowWindow(); });
@@ -126,7 +126,7 @@ public class MainForm : Form
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        if (tray != null) tray.Visible = false;
+        if (tray != null) tray.Dispose();
         Watch(false);
         base.OnFormClosed(e);
     }

@@ -2,7 +2,7 @@
 _r=$(cd "$(dirname "${BASH_SOURCE:-$0}")/.." && pwd)
 export LD_LIBRARY_PATH="$_r/build/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"   # libwinstub.so: user32/kernel32/shell32
 export MONO_PATH="$_r/build/stubs${MONO_PATH:+:$MONO_PATH}"                       # System.Management.dll (WMI)
-export WMI_DATA="$_r/stubs/wmi"
+export WMI_DATA="${WMI_DATA:-$_r/stubs/wmi}"
 export STUB_LOG="$_r/build/stubs.log"
 export windir="$_r/stubs/windows"
 export ProgramFiles="$_r/stubs/ProgramFiles"
