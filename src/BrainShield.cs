@@ -92,7 +92,7 @@ public class Canvas : Control
             }
         }
         Graphics g = e.Graphics;
-        if (bg != null) { g.CompositingMode = CompositingMode.SourceCopy; g.DrawImage(bg, new Rectangle(0, 0, bg.Width, bg.Height)); g.CompositingMode = CompositingMode.SourceOver; }
+        if (bg != null) g.DrawImage(bg, new Rectangle(0, 0, bg.Width, bg.Height)); // фон непрозрачен; SourceCopy под Mono глушит полную перерисовку
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
         g.PixelOffsetMode = PixelOffsetMode.HighQuality;

@@ -53,7 +53,7 @@ public static class Mon {
         long rx = 0, tx = 0;
         foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
             if (n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                try { IPInterfaceStatistics s = n.GetIPStatistics(); rx += s.BytesReceived; tx += s.BytesSent; } catch { }
+                try { IPv4InterfaceStatistics s = n.GetIPv4Statistics(); rx += s.BytesReceived; tx += s.BytesSent; } catch { }
         DateTime now = DateTime.UtcNow;
         lock (sync) {
             double sec = (now - lNet).TotalSeconds;
