@@ -34,6 +34,7 @@ public class MainForm : Form
     readonly NotifyIcon tray;
     readonly Dictionary<string, BProgress> jobs = new Dictionary<string, BProgress>();
     readonly List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
+    readonly HashSet<string> restored = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // возвращённые из карантина слежение не трогает
     bool allowShow, quitting, firstCheck = true, defOff;
     int cur = -1, ticks;
     // проверка
@@ -375,10 +376,10 @@ public class MainForm : Form
     {
         List<Row> sel = Chosen(QuarP.List);
         if (sel.Count == 0 || !Dialog.Ask(this, "Восстановить из карантина?", string.Join("\n", sel.Select(r => "• " + r.Sub)) +
-            "\n\nФайлы вернутся на прежнее место, снова смогут запуститься и больше не будут считаться угрозой.", "Восстановить", "Отмена", 2)) return;
+            "\n\nФайлы вернутся на прежнее место и снова смогут запуститься.", "Восстановить", "Отмена", 2)) return;
         foreach (Row r in sel)
         {
-            try { Quarantine.Restore((QItem)r.Tag); Engine.Allow(r.Sub); Log.Write("Из карантина восстановлен: " + r.Sub); }
+            try { lock (restored) restored.Add(r.Sub); Quarantine.Restore((QItem)r.Tag); Log.Write("Из карантина восстановлен: " + r.Sub); }
             catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
         }
         RefreshQuarantine();
@@ -452,6 +453,7 @@ public class MainForm : Form
         ThreadPool.QueueUserWorkItem(delegate
         {
             Thread.Sleep(1500); // файл ещё может дописываться
+            lock (restored) if (restored.Remove(path)) return;
             if (!File.Exists(path)) return;
             Finding x = Engine.ScanFile(path);
             if (x.Level < Level.Malicious) return;
