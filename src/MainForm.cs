@@ -317,13 +317,17 @@ public class MainForm : Form
         return sel;
     }
 
+    /// <summary>Действие над каждой выбранной строкой; ошибка по файлу показывается, остальные идут дальше.</summary>
+    void Each(List<Row> rows, Action<Row> act)
+    {
+        foreach (Row r in rows)
+            try { act(r); }
+            catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
+    }
+
     public void QuarantineSelected()
     {
-        foreach (Row r in Chosen(ScanP.List))
-        {
-            try { Quarantine.Add(r.Sub, ((Finding)r.Tag).Reasons); ScanP.List.Remove(r); Log.Write("Карантин: " + r.Sub); }
-            catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
-        }
+        Each(Chosen(ScanP.List), r => { Quarantine.Add(r.Sub, ((Finding)r.Tag).Reasons); ScanP.List.Remove(r); Log.Write("Карантин: " + r.Sub); });
         RefreshQuarantine();
         UpdateState();
     }
@@ -333,11 +337,7 @@ public class MainForm : Form
         List<Row> sel = Chosen(ScanP.List);
         if (sel.Count == 0 || !Dialog.Ask(this, "Это не вирус?", string.Join("\n", sel.Select(r => "• " + r.Sub)) +
             "\n\nЭти файлы больше не будут считаться опасными, пока не изменятся.", "Разрешить", "Отмена", 2)) return;
-        foreach (Row r in sel)
-        {
-            try { Engine.Allow(r.Sub); ScanP.List.Remove(r); Log.Write("Разрешено: " + r.Sub); }
-            catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
-        }
+        Each(sel, r => { Engine.Allow(r.Sub); ScanP.List.Remove(r); Log.Write("Разрешено: " + r.Sub); });
         UpdateState();
     }
 
@@ -377,11 +377,7 @@ public class MainForm : Form
         List<Row> sel = Chosen(QuarP.List);
         if (sel.Count == 0 || !Dialog.Ask(this, "Восстановить из карантина?", string.Join("\n", sel.Select(r => "• " + r.Sub)) +
             "\n\nФайлы вернутся на прежнее место и снова смогут запуститься.", "Восстановить", "Отмена", 2)) return;
-        foreach (Row r in sel)
-        {
-            try { lock (restored) restored.Add(r.Sub); Quarantine.Restore((QItem)r.Tag); Log.Write("Из карантина восстановлен: " + r.Sub); }
-            catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
-        }
+        Each(sel, r => { lock (restored) restored.Add(r.Sub); Quarantine.Restore((QItem)r.Tag); Log.Write("Из карантина восстановлен: " + r.Sub); });
         RefreshQuarantine();
     }
 
@@ -390,11 +386,7 @@ public class MainForm : Form
         List<Row> sel = Chosen(QuarP.List);
         if (sel.Count == 0 || !Dialog.Ask(this, "Удалить навсегда?", string.Join("\n", sel.Select(r => "• " + r.Sub)) +
             "\n\nВосстановить эти файлы будет нельзя.", "Удалить", "Отмена", 3)) return;
-        foreach (Row r in sel)
-        {
-            try { Quarantine.Delete((QItem)r.Tag); Log.Write("Из карантина удалён: " + r.Sub); }
-            catch (Exception e) { Dialog.Warn(this, "Не получилось", r.Sub + ": " + e.Message); }
-        }
+        Each(sel, r => { Quarantine.Delete((QItem)r.Tag); Log.Write("Из карантина удалён: " + r.Sub); });
         RefreshQuarantine();
     }
 
