@@ -198,6 +198,7 @@ public class WindowTests
     public void GuardQuarantinesThreatSavedIntoDownloads()
     {
         MainForm.Headless = true;
+        Engine.Load();
         string down = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         Directory.CreateDirectory(down);
         using (var mf = new MainForm(true, 0))
