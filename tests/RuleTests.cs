@@ -128,6 +128,16 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
+    public void InstalledDriversLeaveOutMicrosoftAndRepeatsOldestFirst()
+    {
+        var l = Drivers.Installed();
+        Assert.Equal(3, l.Count);
+        Assert.DoesNotContain(l, d => d.Provider.StartsWith("Microsoft") || d.Provider.StartsWith("("));
+        Assert.Equal(l.Count, l.Select(d => d.Name + "|" + d.Version).Distinct().Count());
+        Assert.Equal(l.Select(d => d.Date).OrderBy(d => d), l.Select(d => d.Date));
+    }
+
+    [Fact]
     public void BackupScheduleRules()
     {
         DateTime now = new DateTime(2026, 12, 10, 21, 0, 0);
