@@ -41,7 +41,7 @@ public class MainForm : Form
     volatile bool stopScan;
     bool scanning;
     int scanned;
-    string scanWhat = "";
+    string scanWhat = "", lastScan = Settings.Get("lastscan", "");
 
     public MainForm(bool inTray, int startPage)
     {
@@ -199,7 +199,6 @@ public class MainForm : Form
     {
         int found = ScanP.List.Rows.Count;
         bool guard = HomeP.Guard.On;
-        string last = Settings.Get("lastscan", "");
         if (scanning)
         {
             HomeP.R.State = 3; HomeP.R.Big = Th.N(scanned); HomeP.R.Small = "файлов проверено";
@@ -223,14 +222,14 @@ public class MainForm : Form
         {
             HomeP.R.State = 0; HomeP.Kicker = "СОСТОЯНИЕ"; HomeP.KickerCol = Th.Green;
             HomeP.Head = "Компьютер защищён";
-            HomeP.Text1 = last == "" ? "Проверок ещё не было — запустите быструю проверку." : "Последняя проверка " + last + ": угроз не найдено.";
+            HomeP.Text1 = lastScan == "" ? "Проверок ещё не было — запустите быструю проверку." : "Последняя проверка " + lastScan + ": угроз не найдено.";
         }
         HomeP.Quick.Text = scanning ? "Остановить" : "Быстрая проверка";
         HomeP.SThreat.Value = found.ToString();
         HomeP.DoLayout(HomeP.LW, HomeP.LH);
         side.Ok = HomeP.R.State == 0 || HomeP.R.State == 3;
         side.S1 = scanning ? "Идёт проверка…" : side.Ok ? "Защита активна" : "Нужно внимание";
-        side.S2 = last == "" ? "Проверок ещё не было" : "Проверка: " + last;
+        side.S2 = lastScan == "" ? "Проверок ещё не было" : "Проверка: " + lastScan;
         side.Items[1].Badge = found;
         HomeP.Invalidate(); side.Invalidate();
     }
@@ -303,7 +302,7 @@ public class MainForm : Form
                 scanning = false;
                 ScanP.Prog.Visible = ScanP.Prog.Active = ScanP.Stop.Visible = false;
                 ScanP.Sub = res;
-                Settings.Set("lastscan", DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
+                Settings.Set("lastscan", lastScan = DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
                 UpdateState();
                 ScanP.Invalidate();
             });
