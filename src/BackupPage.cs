@@ -126,7 +126,7 @@ public class BackupPage : Page {
         bool isNew = t == null;
         t = t ?? TaskForm.Defaults();
         int r = TaskForm.Edit(F, t, isNew);
-        if (r == 0) return;
+        if (r == 0) { Fill(); return; }   // «Отмена»: в списке снова задание, как оно сохранено
         t.Save();
         Log.Write("Копия «" + t.Name + "»: задание " + (isNew ? "создано" : "изменено") + " (" + t.SchedText() + ")");
         Fill();
