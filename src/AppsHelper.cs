@@ -19,6 +19,7 @@ public static class Apps
             using (var k = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
             { if (k == null) continue;
                 foreach (var sub in k.GetSubKeyNames())
+                try { // одна испорченная запись не прячет остальные
                 using (var s = k.OpenSubKey(sub))
                 { if (s == null) continue;
                     var name = s.GetValue("DisplayName") as string;
@@ -48,6 +49,7 @@ public static class Apps
                     var key = a.Name + "|" + a.Version;
                     if (!d.ContainsKey(key)) d[key] = a;
                 }
+                } catch {}
             }
         } catch {}
         return new List<AppInfo>(d.Values);

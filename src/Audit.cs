@@ -39,8 +39,8 @@ public static class Audit {
                             if (k == null) continue;
                             foreach (string v in k.GetValueNames()) {
                                 string cmd = Convert.ToString(k.GetValue(v)) ?? "";
-                                // 64- и 32-битное представления часто одно и то же — повторы убираем
-                                if (!seen.Add(hive + "|" + run + "|" + v + "|" + cmd)) continue;
+                                // 64- и 32-битное представления HKCU — один раздел, повторы убираем; в HKLM 64-битной Windows это разные разделы
+                                if (!seen.Add(hive + "|" + (hive == RegistryHive.LocalMachine && Environment.Is64BitOperatingSystem && Environment.OSVersion.Platform == PlatformID.Win32NT ? view + "|" : "") + run + "|" + v + "|" + cmd)) continue;
                                 list.Add(new AutoItem {
                                     Name = v == "" ? "(по умолчанию)" : v, Command = cmd,
                                     Where = (hive == RegistryHive.CurrentUser ? "HKCU" : "HKLM") + "\\" + run + (view == RegistryView.Registry32 ? " (32)" : ""),

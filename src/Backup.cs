@@ -40,17 +40,18 @@ public static class Backup {
         return d;
     }
 
-    // перечисление файлов: не заходим в ссылки на папки и системные папки, пропускаем ошибки доступа
-    private static IEnumerable<FileInfo> Files(string root, BProgress p) {
+    // перечисление файлов: не заходим в ссылки на папки и системные папки, пропускаем ошибки доступа (такие папки — в unread)
+    private static IEnumerable<FileInfo> Files(string root, BProgress p, List<string> unread) {
         if (!Directory.Exists(root)) yield break;
         var stack = new Stack<DirectoryInfo>();
         stack.Push(new DirectoryInfo(root));
         while (stack.Count > 0) {
-            if (p != null && p.Cancel) yield break;
+            if (p != null && p.Cancel) throw new OperationCanceledException();
             DirectoryInfo dir = stack.Pop();
             FileInfo[] fs = null; DirectoryInfo[] ds = null;
             try { fs = dir.GetFiles(); } catch { }
             try { ds = dir.GetDirectories(); } catch { }
+            if (fs == null || ds == null) unread.Add(dir.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
             if (fs != null) foreach (FileInfo f in fs) {
                 if ((f.Attributes & FileAttributes.ReparsePoint) != 0) continue;
                 yield return f;
@@ -59,6 +60,11 @@ public static class Backup {
                 if ((d.Attributes & (FileAttributes.ReparsePoint | FileAttributes.System)) == 0)
                     stack.Push(d);
         }
+    }
+
+    // путь внутри папки, которую не удалось прочитать: его файл не считаем удалённым
+    private static bool Unread(List<string> unread, string path) {
+        return unread.Any(u => path.StartsWith(u, StringComparison.OrdinalIgnoreCase));
     }
 
     private static Regex Pattern(string ex) {
@@ -122,13 +128,13 @@ public static class Backup {
         string dataPrefix = Path.GetFullPath(t.Folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         var rows = new Dictionary<string, string>(StringComparer.Ordinal); // какие файлы вошли
-        var deleted = new List<string>();
+        var deleted = new List<string>(); var busy = new List<string>(); var unread = new List<string>();
         int done = 0, locked = 0; long bytes = 0;
         try {
             using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
             using (var z = new ZipArchive(fs, ZipArchiveMode.Create)) {
                 foreach (var r in roots)
-                    foreach (FileInfo f in Files(r.Value, p)) {
+                    foreach (FileInfo f in Files(r.Value, p, unread)) {
                         if (p.Cancel) throw new OperationCanceledException();
                         if (ex != null && ex.IsMatch(f.Name)) continue;
                         if (f.FullName.StartsWith(dataPrefix, StringComparison.OrdinalIgnoreCase)) continue; // папка данных задания
@@ -144,9 +150,13 @@ public static class Backup {
                             using (var dst = ze.Open()) src.CopyTo(dst, 65536);
                             rows[entry] = sig; done++; bytes += f.Length; p.Files = done; Interlocked.Add(ref p.Bytes, f.Length);
                         } catch (OperationCanceledException) { throw; }
-                        catch { locked++; if (old != null) rows[entry] = old; } // занято — годится прошлая копия
+                        catch { locked++; busy.Add(entry); if (old != null) rows[entry] = old; } // занято — годится прошлая копия
                     }
-                if (!fullPart) foreach (string key in state.Keys) if (!rows.ContainsKey(key)) deleted.Add(key);
+                if (!fullPart) foreach (string key in state.Keys) if (!rows.ContainsKey(key)) {
+                    int sp = key.IndexOf('/'); string src;
+                    if (sp > 0 && roots.TryGetValue(key.Substring(0, sp), out src) && Unread(unread, Path.Combine(src, key.Substring(sp + 1).Replace('/', Path.DirectorySeparatorChar)))) rows[key] = state[key];
+                    else deleted.Add(key);
+                }
                 using (var m = new StreamWriter(z.CreateEntry(Manifest).Open(), new UTF8Encoding(false))) {
                     m.WriteLine("task=" + t.Name);
                     m.WriteLine("date=" + DateTime.Now.ToString("o"));
@@ -154,6 +164,7 @@ public static class Backup {
                     m.WriteLine("files=" + done);
                     foreach (var r in roots) m.WriteLine("root=" + r.Key + "|" + r.Value);
                     foreach (string d in deleted) m.WriteLine("deleted=" + d);
+                    foreach (string b in busy) m.WriteLine("locked=" + b); // запись неполная — при восстановлении берётся прошлая копия
                 }
             }
             if (!fullPart && done == 0 && deleted.Count == 0) {
@@ -183,8 +194,8 @@ public static class Backup {
         int done = 0, removed = 0, locked = 0; long bytes = 0;
         foreach (var r in Roots(t)) {
             string basePath = new DirectoryInfo(Path.Combine(t.Dest, r.Key)).FullName.TrimEnd(Path.DirectorySeparatorChar);
-            var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (FileInfo f in Files(r.Value, p)) {
+            var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var unread = new List<string>();
+            foreach (FileInfo f in Files(r.Value, p, unread)) {
                 if (p.Cancel) throw new OperationCanceledException();
                 if (ex != null && ex.IsMatch(f.Name)) continue;
                 string rel = Rel(r.Value, f.FullName);
@@ -206,7 +217,8 @@ public static class Backup {
             if (t.MirrorDelete && Directory.Exists(basePath)) {
                 // удаляем только лишние файлы и только внутри копии задания
                 foreach (FileInfo dfi in new DirectoryInfo(basePath).GetFiles("*", SearchOption.AllDirectories)) {
-                    if (keep.Contains(Rel(basePath, dfi.FullName))) continue;
+                    string rel = Rel(basePath, dfi.FullName);
+                    if (keep.Contains(rel) || Unread(unread, Path.Combine(r.Value, rel))) continue;
                     try { dfi.Attributes = FileAttributes.Normal; dfi.Delete(); removed++; } catch { }
                 }
             }
@@ -289,15 +301,17 @@ public static class Backup {
         var roots = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // имя -> исходный путь
         for (int i = start; i <= idx; i++) {
             using (var z = ZipFile.OpenRead(list[i].File)) {
+                var busy = new HashSet<string>(StringComparer.Ordinal);
                 ZipArchiveEntry man = z.GetEntry(Manifest);
                 if (man != null) using (var rd = new StreamReader(man.Open(), Encoding.UTF8)) {
                     string line;
                     while ((line = rd.ReadLine()) != null) {
                         if (line.StartsWith("root=")) { string[] kv = line.Substring(5).Split(new[] { '|' }, 2); if (kv.Length == 2) roots[kv[0]] = kv[1]; }
                         else if (line.StartsWith("deleted=")) entries.Remove(line.Substring(8));
+                        else if (line.StartsWith("locked=")) busy.Add(line.Substring(7));
                     }
                 }
-                foreach (ZipArchiveEntry e in z.Entries) if (e.FullName != Manifest && !e.FullName.EndsWith("/")) entries[e.FullName] = list[i].File;
+                foreach (ZipArchiveEntry e in z.Entries) if (e.FullName != Manifest && !e.FullName.EndsWith("/") && !busy.Contains(e.FullName)) entries[e.FullName] = list[i].File;
             }
         }
         // распаковываем, открывая каждый архив один раз

@@ -44,8 +44,9 @@ public class AutoPage : Page {
         ThreadPool.QueueUserWorkItem(delegate {
             List<AutoItem> all = new List<AutoItem>();
             List<string> hs = new List<string>();
-            try { all = Audit.Autoruns(); } catch { }
-            try { hs = Audit.Hosts(); } catch { }
+            string err = null;
+            try { all = Audit.Autoruns(); } catch (Exception e) { err = e.Message; }
+            try { hs = Audit.Hosts(); } catch (Exception e) { hs.Add("Не удалось прочитать: " + e.Message); }
             Ui(delegate {
                 List.Set(all.OrderByDescending(a => a.Check.Level).Select(a => new Row {
                     Title = a.Name, Sub = a.Command,
@@ -53,7 +54,7 @@ public class AutoPage : Page {
                     Pill = a.Check.Level == Level.Clean ? "Чисто" : a.Check.LevelText,
                     Col = Th.Of(a.Check.Level), Glyph = "\uE7E8", Tag = a
                 }).ToArray());
-                List.EmptyTitle = "Автозагрузка пуста";
+                List.EmptyTitle = err == null ? "Автозагрузка пуста" : "Не удалось проверить: " + err;
                 Check.Enabled = true;
                 bool bad = hs.Any(x => x.StartsWith("ПЕРЕНАПРАВЛЕНИЕ"));
                 Hosts.Sub = hs.Count == 0 ? "Чисто: важные сайты не перенаправлены и не заблокированы." : string.Join("  ·  ", hs);

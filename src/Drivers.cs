@@ -40,7 +40,8 @@ public static class Drivers
             "SELECT Name, PNPClass, ConfigManagerErrorCode, DeviceID FROM Win32_PnPEntity " +
             "WHERE ConfigManagerErrorCode <> 0"))
         {
-            foreach (ManagementObject d in s.Get())
+            using (ManagementObjectCollection c = s.Get())
+            foreach (ManagementObject d in c) using (d)
             {
                 int code = Convert.ToInt32(d["ConfigManagerErrorCode"]);
                 if (code == 45) continue; // не подключено — штатное состояние
@@ -73,7 +74,8 @@ public static class Drivers
             "SELECT DeviceName, DeviceClass, DriverVersion, DriverDate, DriverProviderName " +
             "FROM Win32_PnPSignedDriver"))
         {
-            foreach (ManagementObject d in s.Get())
+            using (ManagementObjectCollection c = s.Get())
+            foreach (ManagementObject d in c) using (d)
             {
                 string name = Convert.ToString(d["DeviceName"]);
                 string provider = Convert.ToString(d["DriverProviderName"]);

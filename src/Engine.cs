@@ -117,7 +117,7 @@ public static class Engine
     {
         var r = new Finding();
         string h = null;
-        try { h = Sha256(path); } catch { }
+        try { h = Sha256(path); } catch (Exception e) { r.Add(Level.Info, "Не удалось проверить: " + e.Message); }
         if (h != null)
         {
             lock (allow) if (allow.Contains(h)) return r;

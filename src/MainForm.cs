@@ -515,6 +515,7 @@ public class MainForm : Form
         string f = Path.Combine(Path.GetTempPath(), "brainshield-selftest-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".txt");
         Finding x;
         try { File.WriteAllText(f, Eicar, Encoding.ASCII); x = Engine.ScanFile(f); }
+        catch (Exception e) { Log.Write("Самопроверка: тестовый файл не записан — " + e.Message); Dialog.Warn(this, "Самопроверка не пройдена", "Тестовый файл EICAR не удалось записать: " + e.Message); return; }
         finally { try { File.Delete(f); } catch { } }
         bool ok = x.Level == Level.Malicious;
         Log.Write("Самопроверка: тестовая угроза " + (ok ? "найдена" : "НЕ найдена"));

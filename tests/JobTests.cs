@@ -110,6 +110,22 @@ public class JobTests : IDisposable
         Assert.Contains("синхр.: Синхронизировано: 2 файл.", r);
         Assert.Contains("синхр. снова: Синхронизировано: 0 файл. (0 Б) — всё уже совпадало", r);
         Assert.True(File.Exists(Path.Combine(dest, "mirror", "src", "new.txt")));
+
+        // отмена до обхода папок не удаляет файлы зеркала
+        var mirror = new BTask { Name = "Зеркало", Dest = Path.Combine(dest, "mirror"), Type = BType.Mirror, MirrorDelete = true };
+        mirror.Src.Add(src);
+        Assert.Throws<OperationCanceledException>(() => Backup.Run(mirror, new BProgress { Cancel = true }));
+        Assert.True(File.Exists(Path.Combine(dest, "mirror", "src", "new.txt")));
+
+        // занятый при копировании файл не восстанавливается пустым
+        string held = Path.Combine(Dir("held"), "busy.txt");
+        File.WriteAllText(held, "данные");
+        var t = new BTask { Name = "Занятый", Dest = Dir("held-dest") };
+        t.Src.Add(Path.GetDirectoryName(held));
+        using (new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Contains("пропущено занятых 1", Backup.Run(t, new BProgress()));
+        Backup.Restore(t, Backup.Versions(t)[0], Dir("held-back"), new BProgress());
+        Assert.False(File.Exists(Path.Combine(dir, "held-back", "held", "busy.txt")));
     }
 
     [Fact]

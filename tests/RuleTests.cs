@@ -35,6 +35,9 @@ public class RuleTests : IDisposable
         Assert.Equal(Level.Info, temp.Level);
         Assert.Equal("Сведения", temp.LevelText);
         Assert.Equal(Level.Clean, Engine.ScanFile(File1("фото.jpg", "x")).Level);
+        string held = File1("held.txt", "x");
+        using (new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.StartsWith("Не удалось проверить: ", Engine.ScanFile(held).Reasons.Single());
 
         string allowed = File1("eicar-allowed.com", JobTests.Eicar + " ");
         File.AppendAllText(Path.Combine(Engine.DbDir, "extra.txt"), Engine.Sha256(allowed) + " Своя запись\n");
@@ -98,6 +101,14 @@ public class RuleTests : IDisposable
         Audit.Disable(it);
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run)) Assert.Null(k.GetValue("BsDisable"));
         using (RegistryKey b = Registry.CurrentUser.OpenSubKey(@"Software\BrainShield\Autoruns\" + it.Where)) Assert.Equal("nothing.exe /x", b.GetValue("BsDisable"));
+    }
+
+    [Fact]
+    public void RunEndsAProgramThatOutlivesItsTimeout()
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        Sys.Run("sleep", "30", 500);
+        Assert.True(sw.ElapsedMilliseconds < 10000);
     }
 
     [Fact]

@@ -27,10 +27,9 @@ public static class Sys {
     var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
     try { psi.StandardOutputEncoding = psi.StandardErrorEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage); } catch { }
     using (Process p = Process.Start(psi)) {
-      Task<string> err = p.StandardError.ReadToEndAsync();
-      string outp = p.StandardOutput.ReadToEnd();
-      p.WaitForExit(timeoutMs);
-      return (outp + err.Result).Trim();
+      Task<string> err = p.StandardError.ReadToEndAsync(), outp = p.StandardOutput.ReadToEndAsync();
+      if (!p.WaitForExit(timeoutMs)) try { p.Kill(); } catch { }
+      return (outp.Result + err.Result).Trim();
     }
   }
 
