@@ -363,24 +363,24 @@ public class DriversPage : Page
             List.EmptyTitle = installed == null ? "Загружаю…" : "Сторонних драйверов нет";
             List.EmptySub = "";
             if (installed != null)
-                foreach (var d0 in installed)
+                foreach (var d in installed)
                 {
-                    bool o = d0.Date > DateTime.MinValue && d0.Date < DateTime.Now.AddYears(-3);
+                    bool o = d.Date > DateTime.MinValue && d.Date < DateTime.Now.AddYears(-3);
                     rows.Add(new Row
                     {
-                        Title = d0.Name,
-                        Sub = d0.Provider + " · версия " + d0.Version,
-                        Note = d0.Date > DateTime.MinValue ? "Драйвер от " + d0.Date.ToString("dd.MM.yyyy") + (o ? " — давно не обновлялся" : "") : "",
-                        Pill = d0.Date > DateTime.MinValue ? d0.Date.Year.ToString() : "—",
+                        Title = d.Name,
+                        Sub = d.Provider + " · версия " + d.Version,
+                        Note = d.Date > DateTime.MinValue ? "Драйвер от " + d.Date.ToString("dd.MM.yyyy") + (o ? " — давно не обновлялся" : "") : "",
+                        Pill = d.Date > DateTime.MinValue ? d.Date.Year.ToString() : "—",
                         Col = o ? Th.Gold : Th.Green,
                         Glyph = "\uE950",
-                        Tag = d0
+                        Tag = d
                     });
                 }
         }
 
         List.Set(rows);
-        if (tab == 0) foreach (var r0 in List.Rows) List.Sel.Add(r0);
+        if (tab == 0) foreach (var r in List.Rows) List.Sel.Add(r);
         DoLayout(LW, LH);
         Buttons();
         Invalidate();

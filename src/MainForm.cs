@@ -203,33 +203,33 @@ public class MainForm : Form
         {
             HomeP.R.State = 3; HomeP.R.Big = Th.N(scanned); HomeP.R.Small = "файлов проверено";
             HomeP.Kicker = "ИДЁТ ПРОВЕРКА"; HomeP.KickerCol = Th.Cyan; HomeP.Head = scanWhat;
-            HomeP.Text1 = "Найдено: " + found + ". Работать можно как обычно — проверка идёт в фоне.";
+            HomeP.Detail = "Найдено: " + found + ". Работать можно как обычно — проверка идёт в фоне.";
         }
         else if (found > 0)
         {
             HomeP.R.State = 2; HomeP.Kicker = "НУЖНО ВНИМАНИЕ"; HomeP.KickerCol = Th.Red;
             HomeP.Head = "Найдено угроз: " + found;
-            HomeP.Text1 = "Откройте «Проверку»: отправьте файлы в карантин или отметьте безопасные.";
+            HomeP.Detail = "Откройте «Проверку»: отправьте файлы в карантин или отметьте безопасные.";
         }
         else if (!guard || defOff)
         {
             HomeP.R.State = 1; HomeP.Kicker = "ЗАЩИТА ОСЛАБЛЕНА"; HomeP.KickerCol = Th.Gold;
             HomeP.Head = !guard ? "Слежение выключено" : "Защитник выключен";
-            HomeP.Text1 = !guard ? "Новые файлы в «Загрузках» и на рабочем столе не проверяются. Включите слежение ниже."
-                                 : "Включите Защитник Windows: он перехватывает запуск вирусов.";
+            HomeP.Detail = !guard ? "Новые файлы в «Загрузках» и на рабочем столе не проверяются. Включите слежение ниже."
+                                  : "Включите Защитник Windows: он перехватывает запуск вирусов.";
         }
         else
         {
             HomeP.R.State = 0; HomeP.Kicker = "СОСТОЯНИЕ"; HomeP.KickerCol = Th.Green;
             HomeP.Head = "Компьютер защищён";
-            HomeP.Text1 = lastScan == "" ? "Проверок ещё не было — запустите быструю проверку." : "Последняя проверка " + lastScan + ": угроз не найдено.";
+            HomeP.Detail = lastScan == "" ? "Проверок ещё не было — запустите быструю проверку." : "Последняя проверка " + lastScan + ": угроз не найдено.";
         }
         HomeP.Quick.Text = scanning ? "Остановить" : "Быстрая проверка";
         HomeP.SThreat.Value = found.ToString();
         HomeP.DoLayout(HomeP.LW, HomeP.LH);
         side.Ok = HomeP.R.State == 0 || HomeP.R.State == 3;
-        side.S1 = scanning ? "Идёт проверка…" : side.Ok ? "Защита активна" : "Нужно внимание";
-        side.S2 = lastScan == "" ? "Проверок ещё не было" : "Проверка: " + lastScan;
+        side.Status = scanning ? "Идёт проверка…" : side.Ok ? "Защита активна" : "Нужно внимание";
+        side.StatusSub = lastScan == "" ? "Проверок ещё не было" : "Проверка: " + lastScan;
         side.Items[1].Badge = found;
         HomeP.Invalidate(); side.Invalidate();
     }

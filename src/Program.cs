@@ -23,8 +23,8 @@ public static class Program
         Engine.Load();
 
         // Служебные режимы — по одному действию и разумным кодом выхода
-        int i1 = Array.IndexOf(args, "--out");
-        string outFile = (i1 >= 0 && i1 + 1 < args.Length) ? args[i1 + 1] : null;
+        int oi = Array.IndexOf(args, "--out");
+        string outFile = (oi >= 0 && oi + 1 < args.Length) ? args[oi + 1] : null;
 
         if (args.Length >= 2 && args[0] == "--install-drivers")
         {

@@ -48,9 +48,9 @@ public class RestoreForm : Form
         list = b.Add(new ListW { RowH = 58, Gap = 6, PathSub = false });
         list.EmptyTitle = "Архивов пока нет"; list.EmptyGlyph = "\uE7B8";
         list.EmptySub = "Запустите задание — появится первая копия";
-        list.OnChange = Refresh2;
+        list.OnChange = RefreshBody;
 
-        cHome = b.Add(new Chip("На исходные места", delegate { toDir = false; Refresh2(); }));
+        cHome = b.Add(new Chip("На исходные места", delegate { toDir = false; RefreshBody(); }));
         cDir = b.Add(new Chip("В папку…", delegate
         {
             using (var d = new FolderBrowserDialog { Description = "Куда восстановить файлы" })
@@ -60,7 +60,7 @@ public class RestoreForm : Form
                 dir = d.SelectedPath;
             }
             toDir = true;
-            Refresh2();
+            RefreshBody();
         }));
 
         bCancel = b.Add(new Btn(null, "Отмена", 1, delegate { Close(); }));
@@ -81,12 +81,12 @@ public class RestoreForm : Form
         b.Fm = this;
         Controls.Add(b);
         KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
-        Refresh2();
+        RefreshBody();
     }
 
     BVersion Chosen { get { return list.Sel.Count == 1 ? (BVersion)list.Selected()[0].Tag : null; } }
 
-    void Refresh2()
+    void RefreshBody()
     {
         cHome.Sel = !toDir; cDir.Sel = toDir;
         bOk.Enabled = Chosen != null;      // папка для «В папку…» выбрана всегда: без неё чип не включается

@@ -104,19 +104,19 @@ public class TaskForm : Form
                 if (d.ShowDialog(this) == DialogResult.OK)
                 {
                     if (!t.Src.Contains(d.SelectedPath, StringComparer.OrdinalIgnoreCase)) t.Src.Add(d.SelectedPath);
-                    Refresh2();
+                    RefreshBody();
                 }
             }
         }));
         bDel = b.Add(new Btn("\uE711", "Убрать", 1, delegate
         {
             foreach (var r in src.Selected()) t.Src.Remove((string)r.Tag);
-            Refresh2();
+            RefreshBody();
         }));
         src = b.Add(new ListW { RowH = 46, Gap = 6, PathSub = true });
         src.EmptyTitle = "Папки не выбраны"; src.EmptyGlyph = "\uED25";
         src.EmptySub = "Отметьте Документы, Рабочий стол… или добавьте свою папку";
-        src.OnOpen = delegate(Row r) { t.Src.Remove((string)r.Tag); Refresh2(); };
+        src.OnOpen = delegate(Row r) { t.Src.Remove((string)r.Tag); RefreshBody(); };
         bPick = b.Add(new Btn("\uED25", "Выбрать…", 1, delegate
         {
             using (var d = new FolderBrowserDialog { Description = "Куда сохранять резервные копии" })
@@ -125,19 +125,19 @@ public class TaskForm : Form
             }
         }));
 
-        tCopy = b.Add(new Chip("Копия с версиями", delegate { t.Type = 0; Refresh2(); }));
-        tSync = b.Add(new Chip("Синхронизация (зеркало)", delegate { t.Type = 1; Refresh2(); }));
+        tCopy = b.Add(new Chip("Копия с версиями", delegate { t.Type = 0; RefreshBody(); }));
+        tSync = b.Add(new Chip("Синхронизация (зеркало)", delegate { t.Type = 1; RefreshBody(); }));
         s0 = b.Add(new Chip("Вручную", delegate { SetSched(0); }));
         s1 = b.Add(new Chip("Каждый день в", delegate { SetSched(1); }));
         s2 = b.Add(new Chip("Каждые … ч", delegate { SetSched(2); }));
         s3 = b.Add(new Chip("При запуске", delegate { SetSched(3); }));
 
-        keepC = KeepVals.Select(v => b.Add(new Chip(v.ToString(), delegate { t.Keep = v; Refresh2(); }))).ToArray();
+        keepC = KeepVals.Select(v => b.Add(new Chip(v.ToString(), delegate { t.Keep = v; RefreshBody(); }))).ToArray();
 
         opt = b.Add(new Toggle("\uE81E", "", "", delegate(bool on)
         {
             if (t.Type == 0) t.Incremental = on; else t.MirrorDelete = on;
-            Refresh2();
+            RefreshBody();
         }));
 
         bSave = b.Add(new Btn(null, "Сохранить", 0, delegate { Done(1); }));
@@ -147,7 +147,7 @@ public class TaskForm : Form
         b.Fm = this;
         Controls.Add(b);
         KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
-        Refresh2();
+        RefreshBody();
     }
 
     void ToggleSrc(string p)
@@ -155,12 +155,12 @@ public class TaskForm : Form
         var ex = t.Src.FirstOrDefault(x => string.Equals(x, p, StringComparison.OrdinalIgnoreCase));
         if (ex != null) t.Src.Remove(ex);
         else if (Directory.Exists(p)) t.Src.Add(p);
-        Refresh2();
+        RefreshBody();
     }
 
-    void SetSched(int s) { t.Sched = s; Refresh2(); }
+    void SetSched(int s) { t.Sched = s; RefreshBody(); }
 
-    void Refresh2()
+    void RefreshBody()
     {
         Func<string, bool> has = p => t.Src.Any(x => string.Equals(x, p, StringComparison.OrdinalIgnoreCase));
         cDocs.Sel = has(Docs); cDesk.Sel = has(Desk); cPics.Sel = has(Pics); cDown.Sel = has(Down);

@@ -12,7 +12,7 @@ public class Sidebar : Canvas
     public readonly Nav[] Items;
     public float T;
     public bool Ok = true;
-    public string S1 = "Защита активна", S2 = "";
+    public string Status = "Защита активна", StatusSub = "";
 
     public Sidebar(MainForm f)
     {
@@ -54,8 +54,8 @@ public class Sidebar : Canvas
         float pulse = (float)(0.5 + 0.5 * Math.Sin(T * 2.5));
         Th.Radial(g, new PointF(r.X + 24, r.Y + 22), 12 + 5 * pulse, c, (int)(70 * pulse + 40));
         using (SolidBrush b = new SolidBrush(c)) g.FillEllipse(b, r.X + 19, r.Y + 17, 10, 10);
-        Th.Str(g, S1, Th.B(13.5f), Th.Text, new RectangleF(r.X + 38, r.Y + 11, r.Width - 46, 20), 0);
-        Th.Str(g, S2, Th.F(11.5f), Th.Sub, new RectangleF(r.X + 16, r.Y + 35, r.Width - 26, 18), 0);
+        Th.Str(g, Status, Th.B(13.5f), Th.Text, new RectangleF(r.X + 38, r.Y + 11, r.Width - 46, 20), 0);
+        Th.Str(g, StatusSub, Th.F(11.5f), Th.Sub, new RectangleF(r.X + 16, r.Y + 35, r.Width - 26, 18), 0);
     }
 
     public void Select(int i)
@@ -70,11 +70,11 @@ public class Sidebar : Canvas
 public class HomePage : Page
 {
     public readonly Ring R = new Ring();
-    public Btn Quick, Boost, Full, Folder, File1;
+    public Btn Quick, Boost, Full, Folder, FileBtn;
     public Stat SThreat, SJunk, SDrv, SBack;
     public Card Def;
     public Toggle Guard;
-    public string Kicker = "СОСТОЯНИЕ", Head = "", Text1 = "";
+    public string Kicker = "СОСТОЯНИЕ", Head = "", Detail = "";
     public Color KickerCol = Th.Green;
 
     public HomePage(MainForm f) : base(f)
@@ -84,7 +84,7 @@ public class HomePage : Page
         Boost = Add(new Btn("\uEC4A", "Оптимизировать", 4, () => F.ShowPage(4)));
         Full = Add(new Btn("\uEDA2", "Полная проверка", 1, () => F.FullScan()));
         Folder = Add(new Btn("\uED25", "Папка…", 1, () => F.PickFolder()));
-        File1 = Add(new Btn("\uE8A5", "Файл…", 1, () => F.PickFile()));
+        FileBtn = Add(new Btn("\uE8A5", "Файл…", 1, () => F.PickFile()));
         SThreat = Add(new Stat("\uEBE8", "угроз найдено", Th.Red, Th.Pink, () => F.ShowPage(1)));
         SJunk = Add(new Stat("\uE74D", "мусора можно удалить", Th.Gold, Th.Orange, () => F.ShowPage(4)));
         SDrv = Add(new Stat("\uE950", "обновлений драйверов", Th.Cyan, Th.Violet, () => F.ShowPage(7)));
@@ -99,7 +99,7 @@ public class HomePage : Page
         R.Bounds = new RectangleF(14, 20, 372, 372);
         float bx = 402, y = 236;
         Quick.Place(bx, y, 50); Boost.Place(Quick.Bounds.Right + 12, y, 50);
-        Full.Place(bx, y + 64, 42); Folder.Place(Full.Bounds.Right + 10, y + 64, 42); File1.Place(Folder.Bounds.Right + 10, y + 64, 42);
+        Full.Place(bx, y + 64, 42); Folder.Place(Full.Bounds.Right + 10, y + 64, 42); FileBtn.Place(Folder.Bounds.Right + 10, y + 64, 42);
 
         float gap = 16;
         float cw = (w - 72 - gap * 3) / 4f;
@@ -118,7 +118,7 @@ public class HomePage : Page
         float tx = 404, tw = LW - tx - 40;
         Th.Str(g, Kicker, Th.B(12), KickerCol, new RectangleF(tx, 98, tw, 18), 0);
         Th.Str(g, Head, Th.B(32), Th.Text, new RectangleF(tx - 2, 116, tw, 46), 0);
-        Th.Str(g, Text1, Th.F(14.5f), Th.Sub, new RectangleF(tx, 166, tw, 44), 4);
+        Th.Str(g, Detail, Th.F(14.5f), Th.Sub, new RectangleF(tx, 166, tw, 44), 4);
     }
 }
 

@@ -16,7 +16,7 @@ public class RuleTests : IDisposable
     public RuleTests() { Directory.CreateDirectory(dir); Engine.Load(); }
     public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-    string File1(string name, string text)
+    string NewFile(string name, string text)
     {
         string p = Path.Combine(dir, name);
         Directory.CreateDirectory(Path.GetDirectoryName(p));
@@ -27,19 +27,19 @@ public class RuleTests : IDisposable
     [Fact]
     public void VerdictsFollowSignaturesHeuristicsAndAllowList()
     {
-        Finding eicar = Engine.ScanFile(File1("a.txt", JobTests.Eicar));
+        Finding eicar = Engine.ScanFile(NewFile("a.txt", JobTests.Eicar));
         Assert.Equal(Level.Malicious, eicar.Level);
         Assert.Equal(new[] { "В базе сигнатур: EICAR-Test-File" }, eicar.Reasons);
-        Assert.Equal(Level.Suspicious, Engine.ScanFile(File1("фото.jpg.scr", "x")).Level);
-        Finding temp = Engine.ScanFile(File1("setup.exe", "x"));
+        Assert.Equal(Level.Suspicious, Engine.ScanFile(NewFile("фото.jpg.scr", "x")).Level);
+        Finding temp = Engine.ScanFile(NewFile("setup.exe", "x"));
         Assert.Equal(Level.Info, temp.Level);
         Assert.Equal("Сведения", temp.LevelText);
-        Assert.Equal(Level.Clean, Engine.ScanFile(File1("фото.jpg", "x")).Level);
-        string held = File1("held.txt", "x");
+        Assert.Equal(Level.Clean, Engine.ScanFile(NewFile("фото.jpg", "x")).Level);
+        string held = NewFile("held.txt", "x");
         using (new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             Assert.StartsWith("Не удалось проверить: ", Engine.ScanFile(held).Reasons.Single());
 
-        string allowed = File1("eicar-allowed.com", JobTests.Eicar + " ");
+        string allowed = NewFile("eicar-allowed.com", JobTests.Eicar + " ");
         File.AppendAllText(Path.Combine(Engine.DbDir, "extra.txt"), Engine.Sha256(allowed) + " Своя запись\n");
         Engine.Load();
         Assert.Equal(Level.Malicious, Engine.ScanFile(allowed).Level);
@@ -63,7 +63,7 @@ public class RuleTests : IDisposable
     [Fact]
     public void WalkHonoursDepthAndCancel()
     {
-        File1("0.txt", ""); File1("d1/1.txt", ""); File1("d1/d2/2.txt", "");
+        NewFile("0.txt", ""); NewFile("d1/1.txt", ""); NewFile("d1/d2/2.txt", "");
         Assert.Equal(2, Engine.Walk(dir, () => false, 1).Count());
         Assert.Equal(3, Engine.Walk(dir, () => false).Count());
         int seen = 0;
@@ -115,7 +115,7 @@ public class RuleTests : IDisposable
     public void CleanerTakesOnlyFilesOlderThanTheCategoryAge()
     {
         JunkCat c = Cleaner.Categories().First(x => x.Name == "Временные файлы");
-        string old = File1("junk/old.tmp", new string('x', 500)), fresh = File1("junk/new.tmp", "y");
+        string old = NewFile("junk/old.tmp", new string('x', 500)), fresh = NewFile("junk/new.tmp", "y");
         File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
         Cleaner.Analyze(c);
         Assert.True(c.Size >= 500 && c.Files >= 1);
