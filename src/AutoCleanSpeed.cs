@@ -139,8 +139,7 @@ public class CleanPage : Page {
             List<JunkCat> lst = Cleaner.Categories();
             foreach (JunkCat c in lst) {
                 try { Cleaner.Analyze(c); } catch { }
-                JunkCat cc = c;
-                Ui(delegate { status = "Проверено: " + cc.Name; Invalidate(); });
+                Ui(delegate { status = "Проверено: " + c.Name; Invalidate(); });
             }
             Ui(delegate {
                 cats = lst;
@@ -203,14 +202,13 @@ public class CleanPage : Page {
             int files = 0, skipped = 0;
             foreach (JunkCat c in sel) {
                 try { Cleaner.Clean(c, ref done, ref files, ref skipped); } catch { }
-                long d2 = done; string nm = c.Name;
-                Ui(delegate { R.Big = Sys.Size(d2); status = "Готово: " + nm; Invalidate(); });
+                long freed = done;
+                Ui(delegate { R.Big = Sys.Size(freed); status = "Готово: " + c.Name; Invalidate(); });
             }
             Log.Write("Очистка: освобождено " + Sys.Size(done) + ", удалено файлов " + files + ", пропущено " + skipped);
-            long d = done; int fr = files, sk = skipped;
             Ui(delegate {
                 busy = false;
-                Dialog.Info(F, "Готово", "Освобождено " + Sys.Size(d) + ".\nУдалено файлов: " + Th.N(fr) + (sk > 0 ? "\nПропущено занятых: " + Th.N(sk) : ""));
+                Dialog.Info(F, "Готово", "Освобождено " + Sys.Size(done) + ".\nУдалено файлов: " + Th.N(files) + (skipped > 0 ? "\nПропущено занятых: " + Th.N(skipped) : ""));
                 cats = null;
                 Analyze();
             });
@@ -228,8 +226,8 @@ public class SpeedPage : Page {
         Title = "Ускорение";
         Sub = "Настройки Windows для быстрой работы — любую можно вернуть обратно";
         foreach (Tweak t in tweaks) {
-            Tweak tw = t; Toggle tg = null;
-            tg = Add(new Toggle(t.Glyph, t.Title, t.Sub, delegate(bool on) { Apply(tw, tg, on); }));
+            Toggle tg = null;
+            tg = Add(new Toggle(t.Glyph, t.Title, t.Sub, delegate(bool on) { Apply(t, tg, on); }));
             tg.Busy = true;
             toggles.Add(tg);
         }

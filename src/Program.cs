@@ -161,7 +161,7 @@ public static class Program
         Mutex mtx = new Mutex(true, "BrainShield.Single", out created);
         if (!created)
         {
-            if (((IEnumerable<string>)args).Contains("--elevated"))
+            if (args.Contains("--elevated"))
             { // родитель уже отпустил мьютекс перед элевацией — дождёмся его
                 try { mtx.WaitOne(20000); } catch (AbandonedMutexException) { }
             }
@@ -178,7 +178,7 @@ public static class Program
         if (pi >= 0 && pi + 1 < args.Length) int.TryParse(args[pi + 1], out startPage);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new MainForm(((IEnumerable<string>)args).Contains("--tray"), startPage));
+        Application.Run(new MainForm(args.Contains("--tray"), startPage));
         GC.KeepAlive(mtx);
         return 0;
     }
