@@ -104,7 +104,7 @@ public static class Backup {
         string bad = Validate(t); if (bad != null) throw new Exception(bad);
         string root = Path.GetPathRoot(Path.GetFullPath(t.Dest));
         if (!Directory.Exists(root)) throw new Exception("диск " + root + " не подключён");
-        return t.Type == 1 ? Sync(t, p) : Archive(t, p);
+        return t.Type == BType.Mirror ? Sync(t, p) : Archive(t, p);
     }
 
     // ---------- архив ----------
@@ -237,7 +237,7 @@ public static class Backup {
     public static List<BVersion> Versions(BTask t) {
         var list = new List<BVersion>();
         try {
-            if (t.Type == 1 || !Directory.Exists(t.Folder)) return list;
+            if (t.Type == BType.Mirror || !Directory.Exists(t.Folder)) return list;
             foreach (FileInfo f in new DirectoryInfo(t.Folder).GetFiles("*.zip")) {
                 Match m = VerRx.Match(f.Name);
                 if (!m.Success) continue;
@@ -347,7 +347,7 @@ public static class Backup {
     public static string Verify(BTask t, BProgress p) {
         p.What = "Проверяю";
         var list = Versions(t);
-        if (list.Count == 0) return t.Type != 1 ? "Архивов ещё нет" : "Для синхронизации проверка не нужна — файлы лежат как есть";
+        if (list.Count == 0) return t.Type != BType.Mirror ? "Архивов ещё нет" : "Для синхронизации проверка не нужна — файлы лежат как есть";
         int files = 0, broken = 0, badZip = 0;
         var buf = new byte[64 * 1024];
         foreach (BVersion v in list) {

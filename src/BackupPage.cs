@@ -89,8 +89,8 @@ public class BackupPage : Page {
                 Sub = t.SrcText() + "  →  " + t.Dest,
                 Note = note,
                 Tag = t,
-                Glyph = t.Type == 1 ? "\uE895" : "\uE81E",
-                Pill = pr != null ? "Идёт…" : t.Type == 1 ? "Синхронизация" : cnt + " " + Plural(cnt, "версия", "версии", "версий"),
+                Glyph = t.Type == BType.Mirror ? "\uE895" : "\uE81E",
+                Pill = pr != null ? "Идёт…" : t.Type == BType.Mirror ? "Синхронизация" : cnt + " " + Plural(cnt, "версия", "версии", "версий"),
                 Col = pr != null ? Th.Cyan : !t.LastOk ? Th.Red : t.LastRun == DateTime.MinValue ? Th.Violet : Th.Green
             });
         }
@@ -154,7 +154,7 @@ public class BackupPage : Page {
     void RestoreSel() {
         BTask t = Sel();
         if (t == null) return;
-        if (t.Type == 1) {
+        if (t.Type == BType.Mirror) {
             if (Directory.Exists(t.Dest)) Process.Start("explorer.exe", "\"" + t.Dest + "\"");
             else Dialog.Warn(F, "Папка недоступна", t.Dest);
             return;

@@ -15,7 +15,7 @@ public class BTask
     public string Name = "Мои документы";
     public string Dest = "";
     public List<string> Src = new List<string>();
-    public int Type;                 // 0 = одна папка, 1 = антивирус
+    public int Type;                 // 0 = архив с версиями, BType.Mirror = зеркало
     public int Sched;                // 0 = вручную, 1 = ежедневно, 2 = каждые N ч, 3 = при запуске
     public int Hours = 6;            // шаг для режима «каждые N часов»
     public int Keep = 5;             // сколько свежих версий хранить
@@ -38,13 +38,13 @@ public class BTask
         get { return Path.Combine(Dir, Id + ".task"); }
     }
     /// <summary>
-    /// Папка бэкапа. Для одной папки — «куда-туда\&lt;имя задачи&gt;», чтобы задач
-    /// несколько и они не смешивались. Для антивируса базы в подпапки не кладём —
-    /// кладём прямо в корень папки назначения.
+    /// Папка бэкапа. Для архива — «куда-туда\&lt;имя задачи&gt;», чтобы задач
+    /// несколько и они не смешивались. Для зеркала в подпапку задачи не кладём —
+    /// папки лежат прямо в корне папки назначения.
     /// </summary>
     public string Folder
     {
-        get { return Type == 1 ? Dest : Path.Combine(Dest, Backup.Safe(Name)); }
+        get { return Type == BType.Mirror ? Dest : Path.Combine(Dest, Backup.Safe(Name)); }
     }
 
     public void Save()

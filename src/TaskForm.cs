@@ -126,7 +126,7 @@ public class TaskForm : Form
         }));
 
         tCopy = b.Add(new Chip("Копия с версиями", delegate { t.Type = 0; RefreshBody(); }));
-        tSync = b.Add(new Chip("Синхронизация (зеркало)", delegate { t.Type = 1; RefreshBody(); }));
+        tSync = b.Add(new Chip("Синхронизация (зеркало)", delegate { t.Type = BType.Mirror; RefreshBody(); }));
         s0 = b.Add(new Chip("Вручную", delegate { SetSched(0); }));
         s1 = b.Add(new Chip("Каждый день в", delegate { SetSched(1); }));
         s2 = b.Add(new Chip("Каждые … ч", delegate { SetSched(2); }));
@@ -167,7 +167,7 @@ public class TaskForm : Form
 
         src.Set(t.Src.Select(s => new Row { Title = Backup.RootName(s), Sub = s, Tag = s, Col = Th.Cyan, Glyph = "\uED25" }));
 
-        tCopy.Sel = t.Type == 0; tSync.Sel = t.Type == 1;
+        tCopy.Sel = t.Type == 0; tSync.Sel = t.Type == BType.Mirror;
         s0.Sel = t.Sched == 0; s1.Sel = t.Sched == 1; s2.Sel = t.Sched == 2; s3.Sel = t.Sched == 3;
         time.Visible = t.Sched == 1;
         hours.Visible = t.Sched == 2;
